@@ -313,6 +313,7 @@ public class Transactions : ComponentBase
         if (string.IsNullOrWhiteSpace(editingTransactionType))
         {
             error = "Type cannot be empty.";
+            StateHasChanged();
             return;
         }
 

@@ -281,6 +281,7 @@ public class Types : ComponentBase
         if (string.IsNullOrWhiteSpace(editingTypeName))
         {
             error = "Type name cannot be empty.";
+            StateHasChanged();
             return;
         }
 
