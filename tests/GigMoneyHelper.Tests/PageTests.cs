@@ -65,15 +65,17 @@ public class PageTests : BunitContext
         Assert.Empty(page.FindAll(".text-danger"));
         Assert.Equal("Total: $12.50", page.Find("h2 .badge").TextContent);
 
-        var id = factory.CreateDbContext().Transactions.Single().Id;
+        var added = factory.CreateDbContext().Transactions.Single();
+        var id = added.Id;
         await page.InvokeAsync(() => page.Instance.EditTransaction(id, "Tax"));
         Assert.Single(page.FindAll("#transactionModalSave"));
         await page.InvokeAsync(() => page.Instance.SaveTransactionEditFromModal("", "2024-03-05"));
         Assert.Equal("Type cannot be empty.", page.Find(".text-danger").TextContent);
-        await page.InvokeAsync(() => page.Instance.SaveTransactionEditFromModal("Gas", "2024-03-05"));
+        // Only the type changes: the modal hands back the day it was given.
+        await page.InvokeAsync(() => page.Instance.SaveTransactionEditFromModal("Gas", added.Date.ToString("yyyy-MM-dd")));
         Assert.Empty(page.FindAll("#transactionModalSave"));
         var saved = factory.CreateDbContext().Transactions.Single();
-        Assert.Equal(("Gas", new DateTime(2024, 3, 5)), (saved.Type, saved.Date));
+        Assert.Equal(("Gas", added.Date), (saved.Type, saved.Date));
         Assert.Equal("Gas", page.Find(".edit-transaction-btn").GetAttribute("data-type"));
 
         await page.InvokeAsync(() => page.Instance.DeleteTransaction(id));
@@ -93,7 +95,13 @@ public class PageTests : BunitContext
         await page.InvokeAsync(() => page.Instance.OnAddTypeClicked("Tax", 25));
         Assert.Equal("25%", page.Find(".badge").TextContent);
 
-        var id = factory.CreateDbContext().TypePercents.Single().Id;
+        var added = factory.CreateDbContext().TypePercents.Single();
+        var id = added.Id;
+        using (var db = factory.CreateDbContext())
+        {
+            db.Transactions.Add(new TransactionEntry { Date = DateTime.UtcNow, Type = "Tax", Amount = 5m });
+            db.SaveChanges();
+        }
         await page.InvokeAsync(() => page.Instance.EditType(id, "Tax"));
         Assert.Equal("Tax", page.Find("#editTypeNameInput").GetAttribute("value"));
         await page.InvokeAsync(() => page.Instance.SaveTypeEditFromModal(" ", "2024-03-05"));
@@ -101,13 +109,10 @@ public class PageTests : BunitContext
         await page.InvokeAsync(() => page.Instance.SaveTypeEditFromModal("Taxes ", "2024-03-05"));
         Assert.Empty(page.FindAll("#typeModalSave"));
         var saved = factory.CreateDbContext().TypePercents.Single();
-        Assert.Equal(("Taxes", new DateTime(2024, 3, 5)), (saved.Type, saved.Date));
+        Assert.Equal(("Taxes", new DateTime(2024, 3, 5) + added.Date.TimeOfDay), (saved.Type, saved.Date));
 
-        using (var db = factory.CreateDbContext())
-        {
-            db.Transactions.Add(new TransactionEntry { Date = DateTime.UtcNow, Type = "Taxes", Amount = 5m });
-            db.SaveChanges();
-        }
+        // The entry followed the rename, so the type in use is not deleted.
+        Assert.Equal("Taxes", factory.CreateDbContext().Transactions.Single().Type);
         await page.InvokeAsync(() => page.Instance.DeleteType(id));
         Assert.StartsWith("Cannot delete this type - it is used by 1 transaction(s).", page.Find(".text-danger").TextContent);
         Assert.Single(page.FindAll(".delete-type-btn"));

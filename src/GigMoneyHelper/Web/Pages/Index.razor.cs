@@ -8,7 +8,7 @@ using Microsoft.JSInterop;
 namespace GigMoneyHelper.Web.Pages;
 
 [Route("/")]
-public class Index : ComponentBase
+public class Index : ComponentBase, IDisposable
 {
     [Inject] private IJSRuntime JS { get; set; } = null!;
     [Inject] private IDbContextFactory<AppDbContext> DbFactory { get; set; } = null!;
@@ -26,6 +26,7 @@ public class Index : ComponentBase
     private string discrepancyMessage = string.Empty;
     private string discrepancyClass = string.Empty;
     private string debugInfo = string.Empty;
+    private DotNetObjectReference<Index>? objRef;
 
     /// <summary>
     /// Sequence numbers are fixed literals shared by the helper methods. Each one must stay unique
@@ -369,13 +370,15 @@ public class Index : ComponentBase
                 // The same reference is handed to both scripts. These scripts are what wire the
                 // plain HTML date inputs and the check button back to the [JSInvokable] methods
                 // below, since the markup itself binds no events.
-                var objRef = DotNetObjectReference.Create(this);
+                objRef = DotNetObjectReference.Create(this);
                 await JS.InvokeVoidAsync("setupCheckBalanceButton", objRef);
                 await JS.InvokeVoidAsync("setupDashboardDateInputs", objRef);
             }
-            catch (Exception ex) { debugInfo = "Setup error: " + ex.Message; }
+            catch (Exception ex) { debugInfo = "Setup error: " + ex.Message; StateHasChanged(); }
         }
     }
+
+    public void Dispose() => objRef?.Dispose();
 
     [JSInvokable]
     public async Task OnStartDateChanged(string dateString)

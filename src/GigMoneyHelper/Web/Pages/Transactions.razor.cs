@@ -16,7 +16,7 @@ namespace GigMoneyHelper.Web.Pages;
 /// reach back into this class through the [JSInvokable] methods.
 /// </summary>
 [Route("/transactions")]
-public class Transactions : ComponentBase
+public class Transactions : ComponentBase, IDisposable
 {
     private List<TransactionEntry>? transactions;
     private List<TypePercent>? availableTypes;
@@ -34,6 +34,7 @@ public class Transactions : ComponentBase
     /// date string fails to parse.
     /// </summary>
     private DateTime editingTransactionDate = DateTime.UtcNow;
+    private DotNetObjectReference<Transactions>? objRef;
 
     [Inject] private IJSRuntime JS { get; set; } = default!;
     [Inject] private IDbContextFactory<AppDbContext> DbFactory { get; set; } = default!;
@@ -213,15 +214,16 @@ public class Transactions : ComponentBase
         {
             try
             {
-                var objRef = DotNetObjectReference.Create(this);
+                objRef ??= DotNetObjectReference.Create(this);
                 await JS.InvokeVoidAsync("setupAddTransactionButton", objRef);
                 await JS.InvokeVoidAsync("setupTransactionButtons", objRef);
             }
             catch (Exception ex)
             {
-                // Shown in the error line on the next render. If wiring fails, the page still
-                // renders but its buttons have no handlers.
+                // Shown in the error line at once. If wiring fails, the page still renders but
+                // its buttons have no handlers.
                 error = "Initialization error: " + ex.Message;
+                StateHasChanged();
             }
         }
         else if (editingTransactionId > 0)
@@ -229,7 +231,7 @@ public class Transactions : ComponentBase
             // Setup modal when editing starts
             try
             {
-                var objRef = DotNetObjectReference.Create(this);
+                objRef ??= DotNetObjectReference.Create(this);
                 // The date goes out as yyyy-MM-dd because an HTML date input only accepts that
                 // form. 2024-03-05 arrives as "2024-03-05".
                 await JS.InvokeVoidAsync("setupTransactionEditModal", objRef, editingTransactionType, editingTransactionDate.ToString("yyyy-MM-dd"));
@@ -240,6 +242,8 @@ public class Transactions : ComponentBase
             }
         }
     }
+
+    public void Dispose() => objRef?.Dispose();
 
     [JSInvokable]
     public async Task OnAddTransactionClicked(string type, decimal amount)
@@ -289,7 +293,8 @@ public class Transactions : ComponentBase
         editingTransactionType = transactionType;
         if (DateTime.TryParse(dateString, out var parsedDate))
         {
-            editingTransactionDate = parsedDate;
+            // The input holds only the day, so the stored time of day is kept.
+            editingTransactionDate = parsedDate.Date + editingTransactionDate.TimeOfDay;
         }
         await SaveTransactionEdit();
     }

@@ -16,7 +16,7 @@ namespace GigMoneyHelper.Web.Pages;
 /// hand and buttons call back through [JSInvokable] methods.
 /// </summary>
 [Route("/types")]
-public class Types : ComponentBase
+public class Types : ComponentBase, IDisposable
 {
     private List<TypePercent>? types;
     private string newType = string.Empty;
@@ -29,6 +29,7 @@ public class Types : ComponentBase
     private long editingTypeId = 0;
     private string editingTypeName = string.Empty;
     private DateTime editingTypeDate = DateTime.UtcNow;
+    private DotNetObjectReference<Types>? objRef;
 
     [Inject] private IJSRuntime JS { get; set; } = default!;
     [Inject] private IDbContextFactory<AppDbContext> DbFactory { get; set; } = default!;
@@ -158,13 +159,14 @@ public class Types : ComponentBase
         {
             try
             {
-                var objRef = DotNetObjectReference.Create(this);
+                objRef ??= DotNetObjectReference.Create(this);
                 await JS.InvokeVoidAsync("setupAddTypeButton", objRef);
                 await JS.InvokeVoidAsync("setupTypeButtons", objRef);
             }
             catch (Exception ex)
             {
                 error = "Initialization error: " + ex.Message;
+                StateHasChanged();
             }
         }
         else if (editingTypeId > 0)
@@ -172,7 +174,7 @@ public class Types : ComponentBase
             // Setup modal when editing starts
             try
             {
-                var objRef = DotNetObjectReference.Create(this);
+                objRef ??= DotNetObjectReference.Create(this);
                 // yyyy-MM-dd is the only form an HTML date input accepts.
                 await JS.InvokeVoidAsync("setupTypeEditModal", objRef, editingTypeDate.ToString("yyyy-MM-dd"));
             }
@@ -182,6 +184,8 @@ public class Types : ComponentBase
             }
         }
     }
+
+    public void Dispose() => objRef?.Dispose();
 
     [JSInvokable]
     public async Task OnAddTypeClicked(string type, double percent)
@@ -258,7 +262,8 @@ public class Types : ComponentBase
         editingTypeName = typeName;
         if (DateTime.TryParse(dateString, out var parsedDate))
         {
-            editingTypeDate = parsedDate;
+            // The input holds only the day, so the stored time of day is kept.
+            editingTypeDate = parsedDate.Date + editingTypeDate.TimeOfDay;
         }
         await SaveTypeEdit();
     }
@@ -292,6 +297,9 @@ public class Types : ComponentBase
             if (type != null)
             {
                 // Trimmed, the same as in Add, so names compare consistently in the delete check.
+                // Entries hold the name, so those under the old one follow the rename.
+                foreach (var entry in await db.Transactions.Where(t => t.Type == type.Type).ToListAsync())
+                    entry.Type = editingTypeName.Trim();
                 type.Type = editingTypeName.Trim();
                 type.Date = editingTypeDate;
                 await db.SaveChangesAsync();
