@@ -23,7 +23,7 @@ public class Program
         // Ensure logs go to console and set minimum level to Information
         builder.Logging.ClearProviders();
         builder.Logging.AddConsole();
-        builder.Logging.SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Information);
+        builder.Logging.SetMinimumLevel(LogLevel.Information);
 
     builder.Services.AddScoped(sp => new HttpClient { BaseAddress = new Uri(sp.GetRequiredService<NavigationManager>().BaseUri) });
 
@@ -41,9 +41,9 @@ public class Program
     var haveMySqlCreds = !string.IsNullOrWhiteSpace(dbUser);
 
     // Ensure local sqlite directory exists for fallback
-    var appDataDir = System.IO.Path.Combine(builder.Environment.ContentRootPath, "App_Data");
+    var appDataDir = Path.Combine(builder.Environment.ContentRootPath, "App_Data");
     Directory.CreateDirectory(appDataDir);
-    var sqlitePath = System.IO.Path.Combine(appDataDir, "gigmoneyhelper.db");
+    var sqlitePath = Path.Combine(appDataDir, "gigmoneyhelper.db");
     var sqliteConn = $"Data Source={sqlitePath}";
 
     // Configure DbContext factory. Prefer MySQL when creds available, otherwise fallback to SQLite.
@@ -93,7 +93,7 @@ public class Program
         }
         catch (Exception ex)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(app.Logger, ex, "DB init failed. Continuing without DB initialization.");
+            app.Logger.LogWarning(ex, "DB init failed. Continuing without DB initialization.");
         }
     }
 
