@@ -141,7 +141,7 @@ public class Index : ComponentBase, IDisposable
         builder.AddMarkupContent(88, "<div class=\"card-header\"><h5 class=\"mb-0\">Balance Verification</h5></div>\r\n    ");
         builder.OpenElement(89, "div");
         builder.AddAttribute(90, "class", "card-body");
-        // These inputs carry no Blazor bindings. Their ids are presumably located by the interop
+        // These inputs carry no Blazor bindings. Their ids are looked up by the interop
         // setup scripts, so renaming them would break the balance check.
         builder.AddMarkupContent(91, "<div class=\"row mb-3\"><div class=\"col-md-6\"><label class=\"form-label\">Entered Balance (Optional)</label>\r\n                <input type=\"number\" id=\"enteredBalanceInput\" class=\"form-control\" step=\"0.01\" placeholder=\"Enter your actual balance\"></div>\r\n            <div class=\"col-md-6\"><label class=\"form-label\">&nbsp;</label>\r\n                <button type=\"button\" class=\"btn btn-sm btn-primary w-100\" id=\"checkBalanceBtn\">Check Balance</button></div></div>\r\n        ");
 
