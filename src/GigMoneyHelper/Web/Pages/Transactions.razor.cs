@@ -84,7 +84,7 @@ public class Transactions : ComponentBase, IDisposable
             }
         }
         builder.CloseElement();
-        builder.AddMarkupContent(19, "\r\n    <input class=\"form-control form-control-sm\" @bind=\"newAmount\" type=\"number\" step=\"0.01\" placeholder=\"Amount\" id=\"transactionAmount\">\r\n    ");
+        builder.AddMarkupContent(19, "\r\n    <input class=\"form-control form-control-sm\" type=\"number\" step=\"0.01\" placeholder=\"Amount\" id=\"transactionAmount\">\r\n    ");
         builder.AddMarkupContent(20, "<button type=\"button\" class=\"btn btn-sm btn-primary\" id=\"addTransactionBtn\">Add</button>");
         builder.CloseElement();
 

@@ -41,7 +41,7 @@ public class Types : ComponentBase, IDisposable
     {
         // Header and add form
         builder.AddMarkupContent(0, "<h2 class=\"h6\">Types / Percents</h2>\r\n");
-        builder.AddMarkupContent(1, "<div class=\"mb-3 d-flex gap-2\"><input class=\"form-control form-control-sm\" @bind=\"newType\" placeholder=\"Type\" id=\"typeName\">\r\n    <input class=\"form-control form-control-sm\" @bind=\"newPercent\" type=\"number\" step=\"0.01\" placeholder=\"Percent\" id=\"typePercent\">\r\n    <button type=\"button\" class=\"btn btn-sm btn-secondary\" id=\"addTypeBtn\">Add</button></div>");
+        builder.AddMarkupContent(1, "<div class=\"mb-3 d-flex gap-2\"><input class=\"form-control form-control-sm\" placeholder=\"Type\" id=\"typeName\">\r\n    <input class=\"form-control form-control-sm\" type=\"number\" step=\"0.01\" placeholder=\"Percent\" id=\"typePercent\">\r\n    <button type=\"button\" class=\"btn btn-sm btn-secondary\" id=\"addTypeBtn\">Add</button></div>");
 
         if (!string.IsNullOrEmpty(error))
         {
