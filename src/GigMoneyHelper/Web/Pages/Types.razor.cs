@@ -298,9 +298,9 @@ public class Types : ComponentBase, IDisposable
             {
                 // Trimmed, the same as in Add, so names compare consistently in the delete check.
                 // Entries hold the name, so those under the old one follow the rename.
-                foreach (var entry in await db.Transactions.Where(t => t.Type == type.Type).ToListAsync())
-                    entry.Type = editingTypeName.Trim();
+                var entries = await db.Transactions.Where(t => t.Type == type.Type).ToListAsync();
                 type.Type = editingTypeName.Trim();
+                foreach (var entry in entries) entry.Type = type.Type;
                 type.Date = editingTypeDate;
                 await db.SaveChangesAsync();
                 // Edit state is reset only after a successful save. An exception keeps the modal
